@@ -7,7 +7,7 @@ using IxdeTro.Core.Util;
 namespace IxdeTro.Core.Models;
 
 /// <summary>Lifecycle of a single download.</summary>
-public sealed class DownloadItem : INotifyPropertyChanged
+public sealed partial class DownloadItem : INotifyPropertyChanged
 {
     /// <summary>
     /// Strings start empty rather than null, so FullPath and the text properties can combine them

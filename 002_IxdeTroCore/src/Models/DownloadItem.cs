@@ -62,25 +62,9 @@ public sealed class VideoOptions
 }
 
 /// <summary>One download item: a file that is (or was) downloaded by the app.</summary>
-public sealed class DownloadItem
+public sealed partial class DownloadItem
 {
-    /// <summary>
-    /// Init-only, so the id is set once at creation or by deserialization and stays stable across
-    /// saves.
-    /// </summary>
-    public Guid Id { get; init; } = Guid.NewGuid();
-    public string Url { get; set; } = "";
-    public string FileName { get; set; } = "";
     public string Directory { get; set; } = "";
-    /// <summary>The file-type category (Compressed, Documents, ...).</summary>
-    public string Category { get; set; } = "Other";
-
-    /// <summary>Total size in bytes; -1 when the server didn't tell.</summary>
-    public long TotalBytes { get; set; } = -1;
-
-    /// <summary>Bytes already on disk. Atomic.</summary>
-    [JsonIgnore]
-    public long DownloadedBytes => Interlocked.Read(ref _downloaded);
 
     /// <summary>
     /// Interlocked because several segment workers may add to the same counter at once.
@@ -96,13 +80,6 @@ public sealed class DownloadItem
     /// </summary>
     private long _downloaded;
 
-    /// <summary>Ranges being fetched in parallel; empty for single-stream or not started.</summary>
-    public List<Segment> Segments { get; set; } = new();
-
-    /// <summary>Active worker count for segmented downloads. Not persisted.</summary>
-    [JsonIgnore]
-    public int ActiveConnections;
-
     /// <summary>Latest segment ranges for UI surfaces that need live per-connection progress; never written to JSON.</summary>
     [JsonIgnore]
     public IReadOnlyList<Segment> LiveSegments { get; set; } = Array.Empty<Segment>();
@@ -112,18 +89,11 @@ public sealed class DownloadItem
     public string? LastModified { get; set; }
     public string? MimeType { get; set; }
 
-    /// <summary>Current download speed, bytes per second.</summary>
-    [JsonIgnore]
-    public double Speed { get; set; }
-
     /// <summary>Last speed samples.</summary>
     [JsonIgnore]
     public SpeedHistory SpeedHistory { get; } = new();
 
     // Request context for the engine.
-    public DownloadKind Kind { get; set; }
-    public string? Referrer { get; set; }
-    public string? UserAgent { get; set; }
     public string? ProtectedCookies { get; set; }
     /// <summary>Extra request headers.</summary>
     public Dictionary<string, string>? Headers { get; set; }
@@ -133,11 +103,6 @@ public sealed class DownloadItem
 
     /// <summary>Bytes already downloaded before this session.</summary>
     public long DownloadedBytesSaved { get; set; }
-
-    /// <summary>
-    /// Persisted; IsActive and IsFinished are derived from it.
-    /// </summary>
-    public DownloadStatus Status { get; set; }
 
     /// <summary>The current step of the operation; empty while there is none.</summary>
     [JsonIgnore]
@@ -161,14 +126,10 @@ public sealed class DownloadItem
     [JsonIgnore]
     public bool TotalIsEstimate { get; set; }
 
-    /// <summary>Last failure message.</summary>
-    public string? Error { get; set; }
-
     /// <summary>
     /// Set when the object is constructed; when loading, a value present in the JSON replaces it.
     /// </summary>
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.Now;
-    public DateTimeOffset? CompletedAt { get; set; }
     /// <summary>When the download was scheduled to start, if any.</summary>
     public DateTimeOffset? ScheduledAt { get; set; }
 
@@ -197,16 +158,10 @@ public sealed class DownloadItem
     /// <summary>True while the conversion is still to be done.</summary>
     public bool ConvertPending { get; set; }
 
-    /// <summary>A single-line note shown with the download.</summary>
-    public string? Note { get; set; }
-
     /// <summary>True when the link is no longer valid.</summary>
     public bool LinkExpired { get; set; }
 
     // Temp and final paths generated from Directory and FileName.
-    [JsonIgnore]
-    public string FullPath => Path.Combine(Directory, FileName);
-
     /// <summary>
     /// Derived from FullPath with a fixed suffix, so changing Directory or FileName also moves
     /// where the partial file is expected.
@@ -215,22 +170,10 @@ public sealed class DownloadItem
     public string TempPath => FullPath + ".ghazidm";
 
     /// <summary>
-    /// Probing counts as active, just like Downloading.
-    /// </summary>
-    [JsonIgnore]
-    public bool IsActive => Status is DownloadStatus.Probing or DownloadStatus.Downloading;
-
-    /// <summary>
     /// Canceled counts as finished together with Completed.
     /// </summary>
     [JsonIgnore]
     public bool IsFinished => Status is DownloadStatus.Completed or DownloadStatus.Canceled;
-
-    /// <summary>0..1, or -1 when the total size is unknown.</summary>
-    [JsonIgnore]
-    public double Progress => TotalBytes > 0
-        ? Math.Clamp((double)DownloadedBytes / TotalBytes, 0, 1)
-        : -1;
 
     /// <summary>Seconds remaining at the current speed; null when unknown.</summary>
     [JsonIgnore]

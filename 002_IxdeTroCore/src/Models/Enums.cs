@@ -13,6 +13,14 @@ public enum DownloadKind
     File,
     /// <summary>A video.</summary>
     Video,
+    /// <summary>An HLS stream: a playlist of parts.</summary>
+    Stream,
+    /// <summary>A site page read by yt-dlp or the built-in YouTube reader.</summary>
+    Site,
+    /// <summary>Saved by the browser's own download handling.</summary>
+    Browser,
+    /// <summary>Media captured playing in the browser.</summary>
+    Captured,
 }
 
 /// <summary>
@@ -28,10 +36,12 @@ public enum DownloadPriority
 public enum DownloadStatus
 {
     Queued,
+    Connecting,
     Downloading,
     Processing,
     Paused,
     Completed,
     Failed,
     Canceled,
+    Error,
 }

@@ -19,14 +19,29 @@ public sealed record ProbeResult(
     bool IsWebPage,
     string? ETag = null,      // strong/weak validators for resume
     bool ETagIsWeak = false,
-    string? LastModified = null);
-
-public static class HttpProber
+    string? LastModified = null,
+    string Raw = "")          // the response as the download log describes it
 {
-    public static async Task<ProbeResult> ProbeAsync(HttpClient http, DownloadItem request, CancellationToken ct)
+    public long Length => Size;
+    public bool SupportsRange => ResumeSupported;
+    public string? ContentType => MimeType;
+}
+
+public static class HttpProbe
+{
+    /// <summary>Replays what the browser sent with the link: referrer, cookies and user agent.</summary>
+    public static void ApplyHeaders(HttpRequestMessage req, string? referrer, string? cookies, string? userAgent)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, request.Url) { Version = HttpVersion.Version11 };
-        HttpDownloadJob.ApplyHeaders(req, request, SecretProtector.Unprotect(request.ProtectedCookies));
+        if (Uri.TryCreate(referrer, UriKind.Absolute, out var r)) req.Headers.Referrer = r;
+        if (!string.IsNullOrEmpty(cookies)) req.Headers.TryAddWithoutValidation("Cookie", cookies);
+        if (!string.IsNullOrEmpty(userAgent)) req.Headers.TryAddWithoutValidation("User-Agent", userAgent);
+    }
+
+    public static async Task<ProbeResult> ProbeAsync(HttpClient http, string url, string? referrer, string? cookies,
+        string? userAgent, CancellationToken ct)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, url) { Version = HttpVersion.Version11 };
+        ApplyHeaders(req, referrer, cookies, userAgent);
         // A one-byte range asks for almost no body, and a 206 reply tells us the server honours
         // ranges, which resume needs.
         req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 0);
@@ -42,7 +57,7 @@ public static class HttpProber
         // A 416 is still accepted, because its Content-Range can carry the total size.
         if (!resp.IsSuccessStatusCode && resp.StatusCode != HttpStatusCode.RequestedRangeNotSatisfiable)
             throw new DownloadException($"The server returned HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}.",
-                retryable: false, httpStatus: (int)resp.StatusCode);
+                retryable: false, statusCode: (int)resp.StatusCode);
 
         // 206 + Content-Range carries the real total size; plain 200 -> Content-Length.
         long size = -1;
@@ -66,17 +81,18 @@ public static class HttpProber
         }
 
         var mime = resp.Content.Headers.ContentType?.MediaType;
-        var name = FileNameHelper.FromResponse(resp, request.Url);
+        var disposition = resp.Content.Headers.ContentDisposition;
+        var name = FileNames.Sanitize(disposition?.FileNameStar ?? disposition?.FileName?.Trim('"') ?? FileNames.FromUrl(url));
         // HTML served with Content-Disposition is treated as a file, not a web page.
         bool isWeb = mime is "text/html" or "application/xhtml+xml"
                      && resp.Content.Headers.ContentDisposition == null;
 
         // Report the URL AFTER redirects so the item's host matches where the file actually lives.
-        string finalUrl = resp.RequestMessage?.RequestUri?.ToString() ?? request.Url;
+        string finalUrl = resp.RequestMessage?.RequestUri?.ToString() ?? url;
 
         var etag = resp.Headers.ETag;
         return new ProbeResult(name, size, ranged, mime, finalUrl, isWeb,
             ETag: etag?.Tag, ETagIsWeak: etag?.IsWeak ?? false,
-            LastModified: resp.Content.Headers.LastModified?.ToString("R"));
+            LastModified: resp.Content.Headers.LastModified?.ToString("R"), Raw: DownloadLog.Describe(resp));
     }
 }

@@ -3,19 +3,19 @@ namespace IxdeTro.Core.Engine;
 /// <summary>
 /// Simple token bucket shared by all workers; bytes/second. 0 => unlimited.
 /// Uses a short bounded sleep (no background timer) so stopping is instant.
-/// The limit can be changed at runtime via <see cref="BytesPerSecond"/>, which resets
+/// The limit can be changed at runtime via <see cref="LimitBytesPerSec"/>, which resets
 /// the bucket so an in-flight wait never overshoots the new ceiling.
 /// </summary>
-public sealed class RateLimiter
+public sealed class SpeedLimiter
 {
     private readonly object _lock = new();
     private long _bytesPerSecond;
     private double _tokens;
     private long _lastTicks = Environment.TickCount64;
 
-    public RateLimiter(long bytesPerSecond = 0) => _bytesPerSecond = bytesPerSecond;
+    public SpeedLimiter(long bytesPerSecond = 0) => _bytesPerSecond = bytesPerSecond;
 
-    public long BytesPerSecond
+    public long LimitBytesPerSec
     {
         // Interlocked.Read keeps the 64-bit read atomic outside the lock.
         get => Interlocked.Read(ref _bytesPerSecond);
@@ -35,7 +35,7 @@ public sealed class RateLimiter
     /// Accounts <paramref name="bytes"/> as sent and, if over budget,
     /// returns a delay to apply before continuing (completed at once when within budget or unlimited).
     /// </summary>
-    public ValueTask WaitAsync(int bytes, CancellationToken ct)
+    public ValueTask ConsumeAsync(int bytes, CancellationToken ct)
     {
         TimeSpan delay;
         lock (_lock)
