@@ -677,7 +677,7 @@ public partial class AddDownloadWindow : Window
             Cookies = _cookies,
             UserAgent = _userAgent,
             VisitorData = _visitorData,
-            Kind = isSite ? DownloadKind.Site : isStream ? DownloadKind.Hls : DownloadKind.File,
+            Kind = isSite ? DownloadKind.Site : isStream ? DownloadKind.Stream : DownloadKind.File,
             VideoPlaylist = audio ? variant?.AudioUrl ?? variant?.Url : variant?.Url,
             AudioPlaylist = audio ? null : variant?.AudioUrl,
             QualityLabel = !audio ? (!isSite ? variant?.Label : quality is { Height: > 0 } ? $"{quality.Height}p" : null)

@@ -153,7 +153,7 @@ namespace IxdeTro.App
 
             // A download that has already finished opens straight into the summary without a
             // progress refresh.
-            if (item.Status == DownloadStatus.Complete) ShowComplete();
+            if (item.Status == DownloadStatus.Completed) ShowComplete();
             else Refresh();
         }
 
@@ -177,7 +177,7 @@ namespace IxdeTro.App
             // use the same snapshot.
             _item.RecalcDownloaded();
 
-            if (_item.Status == DownloadStatus.Complete)
+            if (_item.Status == DownloadStatus.Completed)
             {
                 // Completion actions run once. _completeShown also blocks repeats from later ticks
                 // before the timer stops.
@@ -219,16 +219,16 @@ namespace IxdeTro.App
                 DownloadStatus.Downloading => ("Receiving data…", "AccentBrush"),
                 DownloadStatus.Queued => ("Waiting in queue", "FaintBrush"),
                 DownloadStatus.Paused => ("Paused", "WarningBrush"),
-                DownloadStatus.Failed => ("Stopped with an error", "DangerBrush"),
+                DownloadStatus.Error => ("Stopped with an error", "DangerBrush"),
                 _ => ("", "FaintBrush")
             };
             StatusLine.Text = line;
             StatusDot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, fillKey);
             MainBar.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty,
                 _item.Status == DownloadStatus.Paused ? "WarningBrush"
-                : _item.Status == DownloadStatus.Failed ? "DangerBrush" : "AccentBrush");
+                : _item.Status == DownloadStatus.Error ? "DangerBrush" : "AccentBrush");
             ErrorText.Text = _item.Error ?? "";
-            ErrorText.Visibility = _item.Status == DownloadStatus.Failed
+            ErrorText.Visibility = _item.Status == DownloadStatus.Error
                 ? Visibility.Visible : Visibility.Collapsed;
 
             // Queued counts as running, so the button offers Pause, which takes the item out of
@@ -240,7 +240,7 @@ namespace IxdeTro.App
             if (TaskbarItemInfo != null)
                 TaskbarItemInfo.ProgressState = _item.Status == DownloadStatus.Paused
                     ? System.Windows.Shell.TaskbarItemProgressState.Paused
-                    : _item.Status == DownloadStatus.Failed
+                    : _item.Status == DownloadStatus.Error
                         ? System.Windows.Shell.TaskbarItemProgressState.Error
                         : knowsSize
                             ? System.Windows.Shell.TaskbarItemProgressState.Normal

@@ -49,8 +49,8 @@ public static class LicenseGate
         if (!ServerConfig.Configured) return true;
 
         _client = new LicenseClient(http,
-            "https://licensing.example",
-            "-----BEGIN PUBLIC KEY-----\n<public-key>\n-----END PUBLIC KEY-----",
+            ServerConfig.BaseUrl,
+            ServerConfig.PublicKeyPem,
             Path.Combine(IxdeTro.Core.Engine.AppSettings.DataDir, "license.json"),
             DeviceIdentity.Id, DeviceIdentity.Name, AppVersion);
 
