@@ -7,7 +7,7 @@ public sealed class StreamPart
 {
     /// <summary>0 for the video (or only) track, 1 for a separate audio track.</summary>
     public int Track { get; set; }
-    /// <summary>Position in the track's playlist; the init section is -1.</summary>
+    /// <summary>Position in the track's playlist, from 1 ("part 1 of 40"); the init section is -1.</summary>
     public int Index { get; set; }
     /// <summary>The fMP4 init section (the playlist's map), which goes before the fragments.</summary>
     public bool IsInit { get; set; }
