@@ -21,6 +21,9 @@ public sealed class StubHost : IAsyncDisposable
         WebSite.Map(app, Path.Combine(root, "site"));
         LicenseServer.Map(app);
         UpdateServer.Map(app, Path.Combine(root, "updates"));
+        YouTube.Map(app, Path.Combine(root, "youtube"));
+        Spotify.Map(app, Path.Combine(root, "spotify"));
+        Releases.Map(app, Path.Combine(root, "releases"));
 
         await app.StartAsync();
         return new StubHost { App = app, BaseUrl = app.Urls.First().TrimEnd('/'), Root = root };

@@ -1,7 +1,8 @@
 // Stand-in for any plain web site: serves the files of one folder, with byte ranges.
 // /site/PATH answers a Range header with 206 and Content-Range, no Range with 200, and gives
 // ETag and Last-Modified from the file. /plain/PATH serves the same files as a server that
-// knows no ranges: always 200 with the whole file.
+// knows no ranges: always 200 with the whole file. /fromstart/PATH honours only a range that starts at
+// byte 0 and answers any other with the whole file, as servers do that resume from the start only.
 using Microsoft.Net.Http.Headers;
 
 namespace IxdeTro.Stubs;
@@ -12,6 +13,8 @@ public static class WebSite
     {
         app.MapGet("/site/{**path}", (string path) => Serve(folder, path, ranges: true));
         app.MapGet("/plain/{**path}", (string path) => Serve(folder, path, ranges: false));
+        app.MapGet("/fromstart/{**path}", (string path, HttpRequest request) =>
+            Serve(folder, path, ranges: request.GetTypedHeaders().Range?.Ranges.FirstOrDefault()?.From is null or 0));
     }
 
     private static IResult Serve(string folder, string path, bool ranges)

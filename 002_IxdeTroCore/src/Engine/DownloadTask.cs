@@ -224,7 +224,9 @@ internal sealed class DownloadTask
                 // Each worker gets its own variable, so every worker keeps the segment it was
                 // given.
                 Segment captured = seg;
-                workers.Add(Task.Run(() => RunSegmentAsync(captured, ct), ct));
+                // The part lets its connection go when its worker ends, so a finished part frees it
+                // and a paused part can be taken up again on resume.
+                workers.Add(Task.Run(async () => { try { await RunSegmentAsync(captured, ct).ConfigureAwait(false); } finally { lock (_item.SegLock) captured.Active = false; } }));
             }
         }
     }
