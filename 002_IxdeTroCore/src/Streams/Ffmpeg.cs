@@ -11,7 +11,10 @@ public static class Ffmpeg
 {
     private static string ExeName => OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
 
-    public static string? Find(string? configuredPath)
+    public static string? Find(string? configuredPath) => Find(configuredPath, ExeName);
+
+    /// <summary>A helper program by its file name, looked for where ffmpeg is (yt-dlp and Deno live there too).</summary>
+    internal static string? Find(string? configuredPath, string exeName)
     {
         // The setting may name the program itself or the folder holding it; both are tried before
         // any other place.
@@ -19,7 +22,7 @@ public static class Ffmpeg
         {
             if (File.Exists(configuredPath))
                 return configuredPath;
-            var inDir = Path.Combine(configuredPath, ExeName);
+            var inDir = Path.Combine(configuredPath, exeName);
             if (File.Exists(inDir))
                 return inDir;
         }
@@ -27,12 +30,12 @@ public static class Ffmpeg
         // turn.
         var candidates = new List<string>
         {
-            Path.Combine(AppContext.BaseDirectory, ExeName),
-            Path.Combine(HelperInstaller.ToolsDir, ExeName),
+            Path.Combine(AppContext.BaseDirectory, exeName),
+            Path.Combine(HelperInstaller.ToolsDir, exeName),
         };
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         candidates.AddRange(path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(dir => Path.Combine(dir.Trim('"'), ExeName)));
+            .Select(dir => Path.Combine(dir.Trim('"'), exeName)));
         return candidates.FirstOrDefault(File.Exists);
     }
 

@@ -16,7 +16,7 @@ public static class YtDlp
     private static string ExeName => OperatingSystem.IsWindows() ? "yt-dlp.exe" : "yt-dlp";
     private static string DenoName => OperatingSystem.IsWindows() ? "deno.exe" : "deno";
 
-    public static string? Find(string? configuredPath) => FindProgram(configuredPath, ExeName);
+    public static string? Find(string? configuredPath) => Ffmpeg.Find(configuredPath, ExeName);
 
     /// <summary>
     /// The Deno that yt-dlp would use to read YouTube's player: beside that yt-dlp first, then where
@@ -27,7 +27,7 @@ public static class YtDlp
         var beside = Path.GetDirectoryName(ytDlpExe ?? "");
         return !string.IsNullOrEmpty(beside) && File.Exists(Path.Combine(beside, DenoName))
             ? Path.Combine(beside, DenoName)
-            : FindProgram(null, DenoName);
+            : Ffmpeg.Find(null, DenoName);
     }
 
     // Sites whose pages go to yt-dlp straight away, known by their host alone.
@@ -192,24 +192,4 @@ public static class YtDlp
 
     private static double? Num(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
-
-    private static string? FindProgram(string? configuredPath, string exeName)
-    {
-        // The setting may name the program itself or the folder holding it.
-        if (!string.IsNullOrWhiteSpace(configuredPath))
-        {
-            if (File.Exists(configuredPath)) return configuredPath;
-            var inDir = Path.Combine(configuredPath, exeName);
-            if (File.Exists(inDir)) return inDir;
-        }
-        var candidates = new List<string>
-        {
-            Path.Combine(AppContext.BaseDirectory, exeName),
-            Path.Combine(HelperInstaller.ToolsDir, exeName),
-        };
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        candidates.AddRange(path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(dir => Path.Combine(dir.Trim('"'), exeName)));
-        return candidates.FirstOrDefault(File.Exists);
-    }
 }
