@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using IxdeTro.Core.Bridge;
 using IxdeTro.Core.Engine;
 using IxdeTro.Core.Models;
+using IxdeTro.Core.Streams;
 
 namespace IxdeTro.Core.Tests;
 
@@ -308,6 +309,60 @@ public sealed class DownloadManagerTests(Stubs stubs) : IDisposable
         Assert.Equal((DownloadKind.Site, 240, list.Title + ".mp4"), (item.Kind, item.MaxHeight, item.FileName));
         Assert.True(item.Status == DownloadStatus.Completed, item.Error);
         Assert.True(File.Exists(item.FullPath));
+    }
+
+    [Fact]
+    public async Task SongIsSavedAsATaggedMp3()
+    {
+        var dir = "dm-song-" + Guid.NewGuid().ToString("N")[..8];
+        var site = Path.Combine(stubs.Root, "site", dir);
+        Directory.CreateDirectory(site);
+        Media.Make(Path.Combine(site, "song.mp4"), "-f lavfi -i testsrc=size=160x120:rate=5:duration=2 -f lavfi -i sine=duration=2 -c:v libx264 -c:a aac");
+        Media.Make(Path.Combine(site, "cover.jpg"), "-f lavfi -i color=red:size=32x32 -frames:v 1");
+        var mgr = Manager(s => { s.YtDlpPath = "/usr/bin/yt-dlp"; s.FfmpegPath = "/usr/bin/ffmpeg"; });
+        var meta = new TrackMeta { Title = "Song", Artists = "A, B", Album = "Album", CoverUrl = $"{stubs.BaseUrl}/site/{dir}/cover.jpg" };
+
+        var item = mgr.Add(new NewDownload
+        {
+            Url = $"{stubs.BaseUrl}/site/{dir}/song.mp4", FileName = "A - Song.mp3", Kind = DownloadKind.Site,
+            AudioOnly = true, Meta = meta,
+        }, startNow: true);
+        await Finished(item);
+
+        Assert.True(item.Status == DownloadStatus.Completed, item.Error);
+        Assert.Equal("A - Song.mp3", item.FileName);
+        using var tags = TagLib.File.Create(item.FullPath);
+        Assert.Equal(("Song", "Album"), (tags.Tag.Title, tags.Tag.Album));
+        Assert.Equal(["A", "B"], tags.Tag.Performers);
+        Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(site, "cover.jpg")), tags.Tag.Pictures[0].Data.Data);
+        Assert.Equal(new FileInfo(item.FullPath).Length, item.TotalBytes);
+    }
+
+    [Theory]
+    [InlineData("ERROR: [generic] Unable to extract video data", true)]
+    [InlineData("ERROR: [generic] Private video. Sign in if you've been granted access", false)]
+    public async Task SiteVideoIsTriedOnceMoreOnAFreshYtDlpOnlyWhenTheSiteChanged(string failure, bool retried)
+    {
+        var dir = "dm-retry-" + Guid.NewGuid().ToString("N")[..8];
+        Directory.CreateDirectory(Path.Combine(stubs.Root, "site", dir));
+        Media.Make(Path.Combine(stubs.Root, "site", dir, "clip.mp4"), "-f lavfi -i testsrc=size=160x120:rate=5:duration=1 -c:v libx264");
+        var ytDlp = Path.Combine(_folder, "yt-dlp");
+        void Script(string body)
+        {
+            File.WriteAllText(ytDlp, "#!/bin/sh\n" + body + "\n");
+            File.SetUnixFileMode(ytDlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Script($"echo \"{failure}\" >&2; exit 1");
+        var mgr = Manager(s => { s.YtDlpPath = ytDlp; s.FfmpegPath = "/usr/bin/ffmpeg"; });
+        var updates = 0;
+        mgr.UpdateSiteHelperAsync = () => { updates++; Script("exec /usr/bin/yt-dlp \"$@\""); return Task.FromResult(true); };
+
+        var item = mgr.Add(new NewDownload { Url = $"{stubs.BaseUrl}/site/{dir}/clip.mp4", Kind = DownloadKind.Site }, startNow: true);
+        await Finished(item);
+
+        Assert.Equal(retried ? 1 : 0, updates);
+        Assert.Equal(retried ? DownloadStatus.Completed : DownloadStatus.Error, item.Status);
+        if (!retried) Assert.Contains("Private video", item.Error);
     }
 
     public void Dispose()
