@@ -112,8 +112,9 @@ public partial class App : Application
         // Application.Current.MainWindow to decide whether to run now or queue.
         var main = new MainWindow();
         MainWindow = main;
-        Tray = new TrayIcon(() => main.ShowFromTray(),
-                            () => main.ShowAddDialog(),
+        // While a failed licence check has the app locked, the tray opens nothing.
+        Tray = new TrayIcon(() => { if (LicenseGate.IsLicensed) main.ShowFromTray(); },
+                            () => { if (LicenseGate.IsLicensed) main.ShowAddDialog(); },
                             ExitApp);
         // Bridge events arrive off the UI thread. Both handlers marshal with BeginInvoke before
         // touching settings or windows.
@@ -161,7 +162,7 @@ public partial class App : Application
         // delay.
         if (IsExiting) return;
         if (!InstallerChoices.AutoInstallHelpers)
-            HelperSetupWindow.Ask(main.IsVisible ? main : null);
+            HelperSetupWindow.Ask(main.IsVisible ? main : null, respectDeclined: true);
 
         var wait = new System.Windows.Threading.DispatcherTimer { Interval = browserDelay };
         wait.Tick += (_, _) =>
