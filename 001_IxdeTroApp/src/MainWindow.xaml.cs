@@ -37,6 +37,7 @@ public partial class MainWindow : Window
         // The manager raises these on its worker threads.
         _mgr.DownloadStarted += item => Dispatcher.BeginInvoke(() => OnStarted(item));
         _mgr.DownloadCompleted += item => Dispatcher.BeginInvoke(() => OnCompleted(item));
+        _mgr.DownloadFailed += item => Dispatcher.BeginInvoke(() => App.Tray?.Notify("Download failed", $"{item.FileName}: {item.Error}"));
         IsVisibleChanged += (_, _) => { if (IsVisible) App.OnWindowShown(); };
         Closing += OnClosing;
         // Reached only when the window really closes (CloseToTray off), not on an exit already under way.
@@ -59,11 +60,12 @@ public partial class MainWindow : Window
         win.ShowDialog();
     }
 
-    /// <summary>A download the extension sent: a format picked in its menu is queued as it is; anything
-    /// else goes through the add dialog, or straight into the queue when the dialog is turned off.</summary>
+    /// <summary>A download the extension sent: a format picked in its menu, or captured media, is queued
+    /// as it is; anything else goes through the add dialog, or straight into the queue when the dialog
+    /// is turned off.</summary>
     public async void HandleBrowserRequest(BrowserRequest request)
     {
-        if (request.Format is not null)
+        if (request.Format is not null || request.IsCaptured)
         {
             try { await BrowserFormats.AddChosenAsync(_mgr, request, CancellationToken.None); }
             catch (Exception ex) { App.Tray?.Notify("IxdeTro couldn't add the download", ex.Message); }
