@@ -66,14 +66,16 @@ public sealed class YouTubeTests(Stubs stubs)
         Assert.Null(YouTubeDirect.ParseClients("<html>not a list</html>"));
     }
 
-    [Fact]
-    public async Task SavesOneFileWithPictureAndSoundAtTheHeightAsked()
+    [Theory]
+    [InlineData(YtMedia.Clip)]
+    [InlineData("TallMuxed_1", "133.mp4", "140.m4a", "22.mp4")] // the combined stream is taller than asked
+    public async Task SavesOneFileWithPictureAndSoundAtTheHeightAsked(string id, params string[] files)
     {
-        YtMedia.Make(stubs, YtMedia.Clip);
+        YtMedia.Make(stubs, id, null, files);
         using var http = RealHosts.Client(stubs);
         var item = new DownloadItem
         {
-            Url = $"https://www.youtube.com/watch?v={YtMedia.Clip}", Folder = YtMedia.TempDir(), FileName = "clip.mp4",
+            Url = $"https://www.youtube.com/watch?v={id}", Folder = YtMedia.TempDir(), FileName = "clip.mp4",
             Kind = DownloadKind.Site, MaxHeight = 240,
         };
 
@@ -122,15 +124,16 @@ internal static class YtMedia
         ["134.mp4"] = "-f lavfi -i testsrc=size=640x360:rate=10:duration=1 -c:v libx264 -pix_fmt yuv420p",
         ["140.m4a"] = "-f lavfi -i sine=frequency=440:duration=1 -c:a aac",
         ["18.mp4"] = "-f lavfi -i testsrc=size=256x144:rate=10:duration=1 -f lavfi -i sine=duration=1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest",
+        ["22.mp4"] = "-f lavfi -i testsrc=size=640x360:rate=10:duration=1 -f lavfi -i sine=duration=1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest",
     };
 
-    /// <summary>FOLDER/youtube/ID with these streams (all when none are named) and its info.json.</summary>
+    /// <summary>FOLDER/youtube/ID with these streams (the clip's, all but 22, when none are named) and its info.json.</summary>
     public static void Make(Stubs stubs, string id, string[]? clients = null, params string[] files)
     {
         var dir = Path.Combine(stubs.Root, "youtube", id);
         if (Directory.Exists(dir)) return;
         var work = Directory.CreateDirectory(dir + ".making").FullName;
-        foreach (var file in files.Length > 0 ? files : [.. Recipes.Keys])
+        foreach (var file in files.Length > 0 ? files : [.. Recipes.Keys.Where(f => f != "22.mp4")])
             Run("/usr/bin/ffmpeg", $"-loglevel error {Recipes[file]} {file}", work);
         File.WriteAllText(Path.Combine(work, "info.json"), System.Text.Json.JsonSerializer.Serialize(new { title = "A clip: made for IxdeTro", clients }));
         Directory.Move(work, dir);

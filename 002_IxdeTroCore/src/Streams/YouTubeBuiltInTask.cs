@@ -41,13 +41,14 @@ public sealed class YouTubeBuiltInTask(DownloadItem item, HttpClient http, Speed
     {
         var audio = video.BestAudio;
         var muxed = video.Muxed.Where(m => item.MaxHeight <= 0 || m.Height <= item.MaxHeight)
-            .OrderByDescending(m => m.Height).ThenByDescending(m => m.Bitrate).FirstOrDefault()
-            ?? video.Muxed.OrderBy(m => m.Height).FirstOrDefault();
+            .OrderByDescending(m => m.Height).ThenByDescending(m => m.Bitrate).FirstOrDefault();
         if (item.AudioOnly && audio != null) return [(audio, "audio")];
         var picture = video.BestVideo(item.MaxHeight) ?? video.Videos.OrderBy(v => v.Height).FirstOrDefault();
-        if (picture != null && audio != null
-            && (muxed == null || (muxed.Height < picture.Height && Ffmpeg.Find(settings.FfmpegPath) != null)))
+        if (picture != null && audio != null && (muxed == null || muxed.Height < picture.Height)
+            && (Ffmpeg.Find(settings.FfmpegPath) != null || !video.Muxed.Any()))
             return [(picture, "video"), (audio, "audio")];
+        // With nothing combined within the height, the lowest combined stream rather than none.
+        muxed ??= video.Muxed.OrderBy(m => m.Height).FirstOrDefault();
         return muxed != null ? [(muxed, "video")]
             : throw new InvalidOperationException("YouTube gave no picture with sound for this video.");
     }
