@@ -30,14 +30,19 @@ public sealed class HelperInstallerTests(Stubs stubs)
     private string Tool(string name) => Path.Combine(HelperInstaller.ToolsDir, $"{name}-{_tag}.exe");
 
     [Fact]
-    public async Task InstallsAPlainExe()
+    public async Task InstallsAPlainExeFromItsOwnRecord()
     {
+        // yt-dlp's own record, its github.com address sent to the stand-in.
+        var helper = HelperInstaller.YtDlpHelper;
         var exe = RandomNumberGenerator.GetBytes(5000);
-        var helper = Publish("tool.exe", exe, zip: false, Path.GetFileName(Tool("plain")));
+        var published = Path.Combine(stubs.Root, "releases", new Uri(helper.Url).AbsolutePath.TrimStart('/'));
+        Directory.CreateDirectory(Path.GetDirectoryName(published)!);
+        File.WriteAllBytes(published, exe);
+        using var http = RealHosts.Client(stubs);
 
-        await HelperInstaller.InstallAsync(stubs.Http, helper, null, CancellationToken.None);
+        await HelperInstaller.InstallAsync(http, helper, null, CancellationToken.None);
 
-        Assert.Equal(exe, File.ReadAllBytes(Tool("plain")));
+        Assert.Equal(exe, File.ReadAllBytes(Path.Combine(HelperInstaller.ToolsDir, helper.Executables[0])));
         Assert.False(File.Exists(Path.Combine(HelperInstaller.ToolsDir, helper.Name + ".download")));
     }
 
