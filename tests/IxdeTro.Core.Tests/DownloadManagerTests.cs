@@ -56,6 +56,22 @@ public sealed class DownloadManagerTests(Stubs stubs) : IDisposable
         Assert.False(File.Exists(item.PartPath));
     }
 
+    [Theory]
+    [InlineData("end")]
+    [InlineData("reset")]
+    [InlineData("unsized")]
+    public async Task AnswerCutShortOrOfUnknownSizeStillGivesTheWholeFile(string how)
+    {
+        var (url, data) = SiteFile("cut.bin", 100 * 1024);
+        var mgr = Manager();
+
+        var item = mgr.Add(new NewDownload { Url = url.Replace("/site/", $"/broken/{how}/") }, startNow: true);
+        await Finished(item);
+
+        Assert.True(item.Status == DownloadStatus.Completed, item.Error);
+        Assert.Equal(data, await File.ReadAllBytesAsync(item.FullPath));
+    }
+
     [Fact]
     public async Task ServerWithoutRangesIsFetchedInOnePiece()
     {

@@ -263,6 +263,8 @@ internal sealed class DownloadTask
             lock (_item.SegLock)
             {
                 if (seg.IsComplete) return;
+                // Without ranges the server sends from byte 0 again, so a retry starts the part over.
+                if (!_item.SupportsRange) seg.Downloaded = 0;
                 pos = seg.Position;
                 end = seg.End;
             }
@@ -270,9 +272,20 @@ internal sealed class DownloadTask
             {
                 bool ranges = await TransferAsync(seg, pos, end, ct).ConfigureAwait(false);
                 if (ranges)
+                {
+                    // A part of unknown size ends where the server stops sending. A part with a
+                    // known end that stopped early is taken up again by a fresh worker.
+                    lock (_item.SegLock)
+                        if (seg.End < 0) seg.End = seg.Position - 1;
                     return;
+                }
+                if (attempt >= MaxRetries && !seg.IsComplete)
+                    throw new IOException("The server keeps sending nothing for part of the file.");
             }
-            catch (HttpRequestException) when (attempt < MaxRetries && !ct.IsCancellationRequested)
+            // A connection lost while the body arrives is tried again too; range trouble goes to
+            // the caller, which restarts the download in one piece.
+            catch (Exception ex) when (ex is HttpRequestException or IOException and not RangeTroubleException
+                                       && attempt < MaxRetries && !ct.IsCancellationRequested)
             {
                 // tried again after a short pause
             }
