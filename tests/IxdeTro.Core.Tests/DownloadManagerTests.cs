@@ -45,6 +45,11 @@ public sealed class DownloadManagerTests(Stubs stubs) : IDisposable
     {
         var (url, data) = SiteFile("big.bin", 4 * 1024 * 1024 + 123);
         var mgr = Manager();
+        var shown = new List<string>();
+        mgr.DownloadStarted += started => started.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(DownloadItem.StatusText)) lock (shown) shown.Add(started.StatusText);
+        };
 
         var item = mgr.Add(new NewDownload { Url = url }, startNow: true);
         await Finished(item);
@@ -54,6 +59,8 @@ public sealed class DownloadManagerTests(Stubs stubs) : IDisposable
         Assert.Equal(4, item.Segments.Count);
         Assert.Equal(data, await File.ReadAllBytesAsync(item.FullPath));
         Assert.False(File.Exists(item.PartPath));
+        // the percentage shown while downloading follows the bytes that arrive
+        lock (shown) Assert.Contains("100%", shown);
     }
 
     [Theory]

@@ -61,14 +61,14 @@ public sealed partial class DownloadItem : INotifyPropertyChanged
     /// These derived texts depend on the total, so they are re-announced only when Set reports an
     /// actual change.
     /// </summary>
-    public long TotalBytes { get => _totalBytes; set { if (Set(ref _totalBytes, value)) Raise(nameof(SizeText), nameof(Progress), nameof(EtaText)); } }
-    public long DownloadedBytes { get => _downloadedBytes; set { if (Set(ref _downloadedBytes, value)) Raise(nameof(SizeText), nameof(Progress), nameof(EtaText), nameof(DownloadedText)); } }
+    public long TotalBytes { get => _totalBytes; set { if (Set(ref _totalBytes, value)) Raise(nameof(SizeText), nameof(Progress), nameof(EtaText), nameof(DownloadedText), nameof(StatusText)); } }
+    public long DownloadedBytes { get => _downloadedBytes; set { if (Set(ref _downloadedBytes, value)) Raise(nameof(SizeText), nameof(Progress), nameof(EtaText), nameof(DownloadedText), nameof(StatusText)); } }
     public bool SupportsRange { get => _supportsRange; set { if (Set(ref _supportsRange, value)) Raise(nameof(ResumeText)); } }
     /// <summary>
-    /// IsActive gates SpeedText and EtaText, so a status change has to refresh them even when Speed
-    /// stays the same.
+    /// IsActive gates SpeedText and EtaText, and Completed always reads 100, so a status change has
+    /// to refresh them even when Speed and the byte counts stay the same.
     /// </summary>
-    public DownloadStatus Status { get => _status; set { if (Set(ref _status, value)) Raise(nameof(StatusText), nameof(IsActive), nameof(EtaText), nameof(SpeedText), nameof(IsCompleted)); } }
+    public DownloadStatus Status { get => _status; set { if (Set(ref _status, value)) Raise(nameof(StatusText), nameof(IsActive), nameof(EtaText), nameof(SpeedText), nameof(IsCompleted), nameof(Progress), nameof(DownloadedText)); } }
     public string? Error { get => _error; set { if (Set(ref _error, value)) Raise(nameof(StatusText)); } }
     public DateTime? CompletedAt
     {
