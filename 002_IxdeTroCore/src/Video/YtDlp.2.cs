@@ -154,11 +154,11 @@ public static class YtDlp
         else if (Str(root, "url") is not null)
             formats.Add(Fmt.From(root));
 
-        // Counted before the filter below, which never removes a DRM format, so DRM-only pages
-        // still reach BuildOptions.
+        // Counted before the filter below, which also removes DRM formats, so a page whose formats
+        // are all DRM-protected is told apart from one with none at all.
         var drmCount = formats.Count(f => f.Drm);
-        // drop storyboard/mhtml as non-downloadable noise
-        formats.RemoveAll(f => !f.Drm && (f.Protocol == "mhtml" || f.FormatId is null
+        // drop DRM formats (they can't be downloaded) and storyboard/mhtml as non-downloadable noise
+        formats.RemoveAll(f => f.Drm || (f.Protocol == "mhtml" || f.FormatId is null
                                           || (f.VCodec == "none" && f.ACodec == "none") || f.Ext == "mhtml"
                                           || (f.FormatNote?.Contains("storyboard", StringComparison.OrdinalIgnoreCase) ?? false)));
         probe.HasDrm = drmCount > 0 && formats.Count == 0;
