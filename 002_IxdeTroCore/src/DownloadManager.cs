@@ -238,7 +238,11 @@ public sealed class DownloadManager : IDisposable
         var probe = await HttpProber.ProbeAsync(Http, probeItem, ct).ConfigureAwait(false);
         if (!IsSameFile(item, probe)) return RefreshResult.DifferentFile;
 
+        Task? old;
+        lock (_lock) old = _running.TryGetValue(id, out var r) ? r.Task : null;
         Pause(id); // stop any download still using the old link before swapping it
+        // Resume starts nothing while the old run is still registered, so its end is awaited first.
+        if (old != null) await old.ConfigureAwait(false);
         lock (_lock) _refreshWaiting.Remove(id);
         item.Url = probeItem.Url;
         item.Referrer = probeItem.Referrer;
@@ -558,9 +562,10 @@ public sealed class DownloadManager : IDisposable
             }
         }
         // Waits outside the lock because Finish needs _lock to deregister the run. A timeout or a
-        // task failure is ignored and removal goes ahead.
+        // task failure is ignored and removal goes ahead; a run still going is deregistered here,
+        // so Tick never looks for its removed item.
         try { task?.Wait(TimeSpan.FromSeconds(10)); } catch { }
-        lock (_lock) _items.Remove(item);
+        lock (_lock) { _items.Remove(item); _running.Remove(id); }
         // Only unfinished downloads lose their partial data. A completed file is deleted only when
         // asked.
         if (item.Status != DownloadStatus.Completed) CleanupTemp(item);

@@ -30,6 +30,8 @@ public sealed class DownloadManager : IDisposable
     private readonly System.Threading.Timer _timer;
     private int _ticks;
     private bool _dirty;
+    /// <summary>Set by Dispose, under _lock: from then on Pump starts nothing.</summary>
+    private bool _disposed;
     /// <summary>
     /// Set by Load or the first Add. Until then Save does nothing, so an early save cannot replace
     /// a queue on disk with an empty list.
@@ -682,6 +684,9 @@ public sealed class DownloadManager : IDisposable
         var toStart = new List<DownloadItem>();
         lock (_lock)
         {
+            // The cancelled workers' finally blocks call Pump while the app closes: the queue waits
+            // for the next start instead of running on a disposed HttpClient.
+            if (_disposed) return;
             // Slots can be zero or negative when Start was called directly past the limit. Then
             // nothing new starts.
             int slots = Settings.MaxConcurrent - _running.Count;
@@ -830,7 +835,11 @@ public sealed class DownloadManager : IDisposable
         _timer.Dispose();
         // Cancelling stops the workers. Their finally blocks may still try to save afterward, and
         // _saveLock keeps those writes apart.
-        lock (_lock) foreach (var cts in _running.Values) SafeCancel(cts);
+        lock (_lock)
+        {
+            _disposed = true;
+            foreach (var cts in _running.Values) SafeCancel(cts);
+        }
         Save();
         _http.Dispose();
     }
