@@ -232,9 +232,12 @@ public partial class AddDownloadWindow : Window
             if (!ReferenceEquals(_probeCts, cts)) return;
             SetStatus("Updating yt-dlp and trying again…", false);
             // The update can take up to ten minutes and does not watch cts. The currency check is
-            // therefore repeated after it.
+            // therefore repeated after it, and the sixty seconds stop while it runs and start
+            // afresh for the second try.
+            cts.CancelAfter(Timeout.InfiniteTimeSpan);
             if (!await HelperSetup.UpdateYtDlpAsync(_mgr, TimeSpan.FromMinutes(10))) throw;
             if (!ReferenceEquals(_probeCts, cts)) return;
+            cts.CancelAfter(TimeSpan.FromSeconds(60));
             info = await _mgr.ProbeSiteAsync(url, _referrer, _cookies, _userAgent, cts.Token, _visitorData);
         }
         if (!ReferenceEquals(_probeCts, cts)) return;

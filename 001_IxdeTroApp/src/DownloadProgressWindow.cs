@@ -20,6 +20,8 @@ namespace IxdeTro.App
         private readonly DownloadManager _mgr;
         private readonly DispatcherTimer _timer;
         private bool _knowsSize;
+        /// <summary>This window's cascade position, set by PlaceCascaded.</summary>
+        private int _cascade;
 
         private readonly System.Collections.ObjectModel.ObservableCollection<ConnectionRow> _rows
             = new System.Collections.ObjectModel.ObservableCollection<ConnectionRow>();
@@ -61,10 +63,11 @@ namespace IxdeTro.App
             if (!OpenWindows.TryGetValue(item.Id, out var win))
             {
                 win = new DownloadProgressWindow(item);
+                // The lowest cascade position no open window holds, so the first window takes
+                // offset zero and a closed window's place is used again before a new one.
+                win.PlaceCascaded(Enumerable.Range(0, OpenWindows.Count + 1)
+                    .First(i => OpenWindows.Values.All(w => w._cascade != i)));
                 OpenWindows[item.Id] = win;
-                // The count after insertion minus one is this window's cascade position, so the
-                // first window takes offset zero.
-                win.PlaceCascaded(OpenWindows.Count - 1);
                 win.Show();
                 Popup.BringToFront(win);
             }
@@ -161,6 +164,7 @@ namespace IxdeTro.App
         {
             // Stack extra progress windows so they do not pile up exactly on top
             // of each other when several downloads are opened at once.
+            _cascade = index;
             var area = SystemParameters.WorkArea;
             // The offset wraps after eight windows, so the ninth window starts back at the first
             // position instead of walking off the screen.
