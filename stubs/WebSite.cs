@@ -25,8 +25,7 @@ public static class WebSite
 
     private static async Task ServeBroken(HttpContext context, string folder, string path, string how)
     {
-        var file = Path.GetFullPath(Path.Combine(folder, path));
-        if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file))
+        if (FileIn(folder, path) is not { } file)
         {
             context.Response.StatusCode = StatusCodes.Status404NotFound;
             return;
@@ -54,12 +53,18 @@ public static class WebSite
 
     private static IResult Serve(string folder, string path, bool ranges)
     {
-        var file = Path.GetFullPath(Path.Combine(folder, path));
-        if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file)) return Results.NotFound();
+        if (FileIn(folder, path) is not { } file) return Results.NotFound();
         var info = new FileInfo(file);
         var etag = new EntityTagHeaderValue($"\"{info.LastWriteTimeUtc.Ticks:x}-{info.Length:x}\"");
         return Results.File(file, ContentTypeOf(file), lastModified: info.LastWriteTimeUtc,
             entityTag: etag, enableRangeProcessing: ranges);
+    }
+
+    /// <summary>The served file at PATH, or null when there is none inside the folder.</summary>
+    private static string? FileIn(string folder, string path)
+    {
+        var file = Path.GetFullPath(Path.Combine(folder, path));
+        return file.StartsWith(folder + Path.DirectorySeparatorChar) && File.Exists(file) ? file : null;
     }
 
     public static string ContentTypeOf(string file) => Path.GetExtension(file).ToLowerInvariant() switch
