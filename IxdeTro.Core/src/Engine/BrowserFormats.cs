@@ -29,7 +29,7 @@ public static class BrowserFormats
         // say "needs ffmpeg". They can still pick it.
         var hasFfmpeg = Ffmpeg.Find(mgr.Settings.FfmpegPath) != null;
         // The MP3 option is always listed; without ffmpeg it only carries this note.
-        var mp3Note = hasFfmpeg ? null : "needs ffmpeg" as string;
+        var mp3Note = hasFfmpeg ? null : "needs ffmpeg";
         try
         {
             if (r.IsPage)
@@ -52,7 +52,7 @@ public static class BrowserFormats
                     list.Options.Add(new FormatOption
                     {
                         Id = $"h{q.Height}", Label = q.Label, Size = q.EstimatedBytes,
-                        Note = q.NeedsMerge && !hasFfmpeg ? "needs ffmpeg" as string : null
+                        Note = q.NeedsMerge && !hasFfmpeg ? "needs ffmpeg" : null
                     });
                 // The MP3 size comes from the probed duration; a duration of zero or less yields
                 // size -1.
@@ -101,8 +101,8 @@ public static class BrowserFormats
 
     // The conversion's byte rate, so the estimate and the queued row agree.
     static FormatOption Mp3Option(double seconds, string? note)
-        => new() { Id = Mp3, Audio = true, Note = note, Label = $"MP3 audio · {320} kbps",
-                   Size = seconds > 0 ? (long)(seconds * 320 * 1000 / 8) : -1 };
+        => new() { Id = Mp3, Audio = true, Note = note, Label = $"MP3 audio · {AudioConverter.Bitrate} kbps",
+                   Size = seconds > 0 ? (long)(seconds * AudioConverter.Bitrate * 1000 / 8) : -1 };
 
     /// <summary>
     /// Ok=false with a message the popup shows in place of the options.
@@ -134,7 +134,7 @@ public static class BrowserFormats
                 Category = audio ? "Music" : "Video",
                 Kind = DownloadKind.Captured,
                 AudioOnly = audio,
-                QualityLabel = audio ? $"MP3 · {320} kbps" : r.Height > 0 ? $"{r.Height}p" : null,
+                QualityLabel = audio ? $"MP3 · {AudioConverter.Bitrate} kbps" : r.Height > 0 ? $"{r.Height}p" : null,
                 AwaitingConfirm = awaitingConfirm,
                 // The captured request's own headers authenticate the stream.
                 Referrer = r.Referrer, UserAgent = r.UserAgent,
@@ -166,7 +166,7 @@ public static class BrowserFormats
                 Kind = DownloadKind.Site,
                 MaxHeight = height,
                 AudioOnly = audio,
-                QualityLabel = audio ? $"MP3 · {320} kbps" : height > 0 ? $"{height}p" : null,
+                QualityLabel = audio ? $"MP3 · {AudioConverter.Bitrate} kbps" : height > 0 ? $"{height}p" : null,
                 VisitorData = r.VisitorData,
                 AwaitingConfirm = awaitingConfirm,
                 Referrer = r.Referrer, Cookies = r.Cookies, UserAgent = r.UserAgent,
@@ -183,15 +183,15 @@ public static class BrowserFormats
             // return an item.
             if (info.Problem != null) throw new InvalidOperationException(info.Problem);
 
-            int height;
+            int index;
             if (audio)
-                height = 0;
-            else if (fmt.StartsWith('v') && int.TryParse(fmt[1..], out height) && height < info.Variants.Count)
+                index = 0;
+            else if (fmt.StartsWith('v') && int.TryParse(fmt[1..], out index) && index < info.Variants.Count)
                 { }
             else
-                height = 0;
+                index = 0;
             // With no variants, v is null and both playlists stay null.
-            var v = info.Variants.Count > 0 ? info.Variants[height] : null;
+            var v = info.Variants.Count > 0 ? info.Variants[index] : null;
             return mgr.Add(new NewDownload
             {
                 Url = r.Url, FileName = baseName + (audio ? ".mp3" : ".mp4"),
@@ -199,17 +199,17 @@ public static class BrowserFormats
                 Kind = DownloadKind.Stream, AudioOnly = audio,
                 VideoPlaylist = audio ? v?.AudioUrl ?? v?.Url : v?.Url,
                 AudioPlaylist = audio ? null : v?.AudioUrl,
-                QualityLabel = audio ? $"MP3 · {320} kbps" : v?.Label,
+                QualityLabel = audio ? $"MP3 · {AudioConverter.Bitrate} kbps" : v?.Label,
                 AwaitingConfirm = awaitingConfirm,
                 Referrer = r.Referrer, Cookies = r.Cookies, UserAgent = r.UserAgent,
             }, true);
         }
 
         // Keeps the browser's own extension; with none, ".mp4" is used.
-        var dir = Path.GetExtension(r.FileName ?? "");
+        var ext = Path.GetExtension(r.FileName ?? "");
         return mgr.Add(new NewDownload
         {
-            Url = r.Url, FileName = baseName + (audio ? ".mp3" : dir.Length > 0 ? dir : ".mp4"),
+            Url = r.Url, FileName = baseName + (audio ? ".mp3" : ext.Length > 0 ? ext : ".mp4"),
             Category = audio ? "Music" : "Video", KnownSize = audio ? -1 : r.FileSize,
             AudioOnly = audio, AwaitingConfirm = awaitingConfirm,
             Referrer = r.Referrer, Cookies = r.Cookies, UserAgent = r.UserAgent,

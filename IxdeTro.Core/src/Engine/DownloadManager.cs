@@ -394,12 +394,12 @@ public sealed class DownloadManager : IDisposable
     public async Task RelocateAsync(DownloadItem item, string folder, string fileName, string? category)
     {
         fileName = FileNames.Sanitize(fileName);
-        // "moved" is true when nothing changed: same folder and same name, ignoring case. In that
+        // "unchanged" is true when nothing changed: same folder and same name, ignoring case. In that
         // case only the category needs saving.
-        var moved = string.Equals(Path.GetFullPath(folder), Path.GetFullPath(item.Folder), StringComparison.OrdinalIgnoreCase)
+        var unchanged = string.Equals(Path.GetFullPath(folder), Path.GetFullPath(item.Folder), StringComparison.OrdinalIgnoreCase)
                     && string.Equals(fileName, item.FileName, StringComparison.OrdinalIgnoreCase);
         if (category != null) item.Category = category;
-        if (moved) { Save(); return; }
+        if (unchanged) { Save(); return; }
 
         var wasRunning = false;
         lock (_lock) wasRunning = _running.ContainsKey(item.Id);

@@ -28,7 +28,7 @@ internal sealed class DownloadTask
     // set once the download has been started again in one piece
     private bool _singleTried;
 
-    private long _expected = -1; // what the link reported at size when the download was asked for
+    private long _expected = -1; // the size the browser reported when the download was asked for
 
     public DownloadTask(DownloadItem item, HttpClient http, SpeedLimiter limiter, int maxConnections)
     {
@@ -185,7 +185,7 @@ internal sealed class DownloadTask
             // One part per whole MiB, but never more parts than connections and never fewer than
             // one. For example, a 10 MiB file with 8 connections gives 8 parts of 1,310,720 bytes
             // each, and the last part also takes any remainder from the division.
-            int partCount = (int)Math.Clamp(probe.Length / MinSplitBytes, 1L, (long)_maxConnections);
+            int partCount = (int)Math.Clamp(probe.Length / MinSplitBytes, 1L, _maxConnections);
             long size = probe.Length / partCount;
             for (int i = 0; i < partCount; i++)
             {
@@ -221,12 +221,9 @@ internal sealed class DownloadTask
                     seg = SplitLargest();
                 if (seg == null) return;
                 seg.Active = true;
-                // Each worker gets its own variable, so every worker keeps the segment it was
-                // given.
-                Segment captured = seg;
                 // The part lets its connection go when its worker ends, so a finished part frees it
                 // and a paused part can be taken up again on resume.
-                workers.Add(Task.Run(async () => { try { await RunSegmentAsync(captured, ct).ConfigureAwait(false); } finally { lock (_item.SegLock) captured.Active = false; } }));
+                workers.Add(Task.Run(async () => { try { await RunSegmentAsync(seg, ct).ConfigureAwait(false); } finally { lock (_item.SegLock) seg.Active = false; } }));
             }
         }
     }
@@ -237,7 +234,7 @@ internal sealed class DownloadTask
         // Only active parts with a known end and at least 2 MiB left are split, so each half keeps
         // at least the 1 MiB minimum.
         Segment? biggest = _item.Segments
-            .Where(s => s.Active && s.End >= 0 && s.Remaining >= 2 * 1024 * 1024)
+            .Where(s => s.Active && s.End >= 0 && s.Remaining >= 2 * MinSplitBytes)
             .OrderByDescending(s => s.Remaining)
             .FirstOrDefault();
         if (biggest == null) return null;
@@ -270,8 +267,8 @@ internal sealed class DownloadTask
             }
             try
             {
-                bool ranges = await TransferAsync(seg, pos, end, ct).ConfigureAwait(false);
-                if (ranges)
+                bool wrote = await TransferAsync(seg, pos, end, ct).ConfigureAwait(false);
+                if (wrote)
                 {
                     // A part of unknown size ends where the server stops sending. A part with a
                     // known end that stopped early is taken up again by a fresh worker.
@@ -301,7 +298,7 @@ internal sealed class DownloadTask
         using var req = new HttpRequestMessage(HttpMethod.Get, _item.Url);
         HttpProbe.ApplyHeaders(req, _item.Referrer, _item.Cookies, _item.UserAgent);
         if (_item.SupportsRange)
-            req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(pos, end < 0 ? (long?)null : end);
+            req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(pos, end < 0 ? null : end);
         using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode)
             throw new HttpRequestException($"Server returned {(int)resp.StatusCode} {resp.ReasonPhrase}", null, resp.StatusCode);
@@ -335,7 +332,7 @@ internal sealed class DownloadTask
         await using var dest = new FileStream(_item.PartPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 0, true);
         dest.Seek(pos, SeekOrigin.Begin);
         byte[] buffer = new byte[BufferSize];
-        bool ranges = false;
+        bool wrote = false;
         while (true)
         {
             int read = await source.ReadAsync(buffer.AsMemory(0, buffer.Length), ct).ConfigureAwait(false);
@@ -355,7 +352,7 @@ internal sealed class DownloadTask
                 }
             }
             await dest.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-            ranges = true;
+            wrote = true;
             bool complete;
             lock (_item.SegLock)
             {
@@ -367,7 +364,7 @@ internal sealed class DownloadTask
             // Stop as soon as the range is filled, even if the server keeps sending.
             if (complete) break;
         }
-        return ranges;
+        return wrote;
     }
 
     /// <summary>Put the finished file in its place and clean up.</summary>
