@@ -101,7 +101,7 @@ internal sealed partial class CapturedTask
         _item.ActiveConnections = tracks.Count;
         // Worked out from the final track list, so a given list with one "audio" track also counts
         // as sound-only.
-        var audioOnly2 = tracks.Count == 1 && tracks[0].Role == "audio";
+        var soundOnly = tracks.Count == 1 && tracks[0].Role == "audio";
         try
         {
             await Task.WhenAll(tracks.Select(t => FetchAsync(t, tracks, ct))).ConfigureAwait(false);
@@ -113,7 +113,7 @@ internal sealed partial class CapturedTask
         }
         // Runs only when every track fetched without throwing; a failure or cancel skips joining
         // and leaves the work folder in place.
-        await FinishAsync(tracks, audioOnly2, ct).ConfigureAwait(false);
+        await FinishAsync(tracks, soundOnly, ct).ConfigureAwait(false);
     }
 
     /// <summary>How many bytes of every track are on disk right now.</summary>

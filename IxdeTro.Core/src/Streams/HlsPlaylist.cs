@@ -5,7 +5,7 @@ namespace IxdeTro.Core.Streams;
 /// <summary>
 /// One way of getting the stream: a quality level from a master playlist, with (when the site splits
 /// video and audio) the audio rendition it pairs with. Nothing here can download: that's
-/// <c>HlsDownload</c>'s job.
+/// <c>StreamTask</c>'s job.
 /// </summary>
 public sealed record HlsVariant(string Url, long Bandwidth, int Width, int Height, string? AudioUrl)
 {
