@@ -287,7 +287,7 @@ public partial class AddDownloadWindow : Window
         // Tracks with no duration count as a flat 8,000,000. The integer division drops the
         // milliseconds below a full second.
         var sizeGuess = collection.Tracks.Sum(t =>
-            t.DurationMs > 0 ? t.DurationMs / 1000 * 320 * 1000 / 8 : 8_000_000);
+            t.DurationMs > 0 ? t.DurationMs / 1000 * AudioConverter.Bitrate * 1000 / 8 : 8_000_000);
         SizeValue.Text = "≈ " + Format.Bytes(sizeGuess);
         ResumeLabel.Text = "Type";
         ResumeValue.Text = single ? "Song from Spotify · MP3"
@@ -429,7 +429,7 @@ public partial class AddDownloadWindow : Window
     {
         // At 320 kbps each second is 40,000 bytes, so 180 s gives about 7,200,000 bytes. -1 marks
         // an unknown duration, and no estimate is shown.
-        var bytes = durationSeconds > 0 ? (long)(durationSeconds * 320 * 1000 / 8) : -1;
+        var bytes = durationSeconds > 0 ? (long)(durationSeconds * AudioConverter.Bitrate * 1000 / 8) : -1;
         var display = "MP3 audio · 320 kbps"
                     + (bytes > 0 ? $"   ≈ {Format.Bytes(bytes)}" : "");
         if (Ffmpeg.Find(_mgr.Settings.FfmpegPath) is null) display += "   · needs ffmpeg";

@@ -212,7 +212,7 @@ public partial class App : Application
             const string path = "/api/youtube-clients.json";
             // Any exception, including a non-success status from GetStringAsync, is swallowed
             // below. The built-in client list stays in use.
-            var json = await Web.GetStringAsync("https://ixdetro.cylania.com".TrimEnd('/') + path);
+            var json = await Web.GetStringAsync("https://ixdetro.cylania.com" + path);
             var clients = YouTubeDirect.ParseClients(json);
             // Server clients come first and the defaults follow, so the defaults remain a
             // fallback. A null parse result leaves the list unchanged.

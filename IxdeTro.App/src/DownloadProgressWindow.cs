@@ -300,25 +300,24 @@ namespace IxdeTro.App
                 // rows.
                 foreach (var part in parts.Where(p => p.Active).Concat(parts.Where(p => !p.Done && !p.Active).Take(3)))
                 {
-                    var p = part;
                     // Track times 1,000,000 plus index gives each stream part one stable key
                     // across refreshes, so track 1 part 7 becomes 1000007 and never collides with
                     // track 0 as long as an index stays below 1,000,000.
-                    long key = p.Track * 1_000_000L + p.Index;
+                    long key = part.Track * 1_000_000L + part.Index;
                     target.Add((key, r =>
                     {
-                        r.Number = (p.Track == 1 ? "A" : "") + (p.IsInit ? "init" : p.Index.ToString());
-                        r.Range = p.Track == 1 ? "audio track"
-                            : p.IsInit ? "stream header"
-                            : "part " + p.Index + " of " + parts.Count(x => x.Track == p.Track && !x.IsInit);
-                        r.Downloaded = p.Bytes > 0 ? Format.Bytes(p.Bytes) : "";
+                        r.Number = (part.Track == 1 ? "A" : "") + (part.IsInit ? "init" : part.Index.ToString());
+                        r.Range = part.Track == 1 ? "audio track"
+                            : part.IsInit ? "stream header"
+                            : "part " + part.Index + " of " + parts.Count(x => x.Track == part.Track && !x.IsInit);
+                        r.Downloaded = part.Bytes > 0 ? Format.Bytes(part.Bytes) : "";
                         // A stream part has no known size, so an active part shows a fixed half
                         // bar and a waiting part shows an empty one.
-                        r.Progress = p.Active ? 50 : 0; // size of a part is not known in advance
-                        r.IsActive = p.Active;
+                        r.Progress = part.Active ? 50 : 0; // size of a part is not known in advance
+                        r.IsActive = part.Active;
                         r.IsDone = false;
-                        r.Status = p.Active ? "Receiving data…" : "Waiting";
-                        r.Speed = RowSpeed(key, p.Bytes, now);
+                        r.Status = part.Active ? "Receiving data…" : "Waiting";
+                        r.Speed = RowSpeed(key, part.Bytes, now);
                     }));
                 }
             }
@@ -331,30 +330,29 @@ namespace IxdeTro.App
                 int number = 0;
                 foreach (var seg in snap)
                 {
-                    // For a segment from 1000 to 1999, id is 1000 bytes. An End below zero means
-                    // an open-ended range, and id becomes -1 so the range, total and bar fall back
+                    // For a segment from 1000 to 1999, length is 1000 bytes. An End below zero means
+                    // an open-ended range, and length becomes -1 so the range, total and bar fall back
                     // to the "from" form.
-                    long id = seg.End >= 0 ? seg.End - seg.Start + 1 : -1;
-                    var s = seg;
+                    long length = seg.End >= 0 ? seg.End - seg.Start + 1 : -1;
                     int n = ++number;
                     // Segments are keyed by their start offset, which must stay unique within one
                     // snapshot or two rows would share one ConnectionRow and one speed history.
-                    target.Add((s.Start, r =>
+                    target.Add((seg.Start, r =>
                     {
                         r.Number = n.ToString();
-                        r.Range = id > 0 ? Format.Bytes(s.Start) + " → " + Format.Bytes(s.End + 1)
-                            : "from " + Format.Bytes(s.Start);
-                        r.Downloaded = id > 0 ? Format.Bytes(s.Downloaded) + " / " + Format.Bytes(id)
-                            : Format.Bytes(s.Downloaded);
+                        r.Range = length > 0 ? Format.Bytes(seg.Start) + " → " + Format.Bytes(seg.End + 1)
+                            : "from " + Format.Bytes(seg.Start);
+                        r.Downloaded = length > 0 ? Format.Bytes(seg.Downloaded) + " / " + Format.Bytes(length)
+                            : Format.Bytes(seg.Downloaded);
                         // Min caps the bar at 100 in case a segment reports more bytes than its
                         // range.
-                        r.Progress = id > 0 ? Math.Min(100, s.Downloaded * 100.0 / id) : 0;
-                        r.IsActive = s.Active;
-                        r.IsDone = s.IsComplete;
-                        r.Status = s.IsComplete ? "Finished"
-                            : s.Active ? "Receiving data…"
+                        r.Progress = length > 0 ? Math.Min(100, seg.Downloaded * 100.0 / length) : 0;
+                        r.IsActive = seg.Active;
+                        r.IsDone = seg.IsComplete;
+                        r.Status = seg.IsComplete ? "Finished"
+                            : seg.Active ? "Receiving data…"
                             : (_item.IsActive ? "Waiting" : "Idle");
-                        r.Speed = s.Active ? RowSpeed(s.Start, s.Downloaded, now) : "";
+                        r.Speed = seg.Active ? RowSpeed(seg.Start, seg.Downloaded, now) : "";
                     }));
                 }
             }

@@ -53,9 +53,9 @@ public sealed class SpeedGraph : FrameworkElement
             // Samples are clamped to zero or more, so an all-zero buffer gives a peak of 1 and a
             // flat line on the baseline.
             double peak = Math.Max(_samples.Max(), 1);                // floor of 1 B/s avoids a divide-by-zero blowup on tiny speeds
-            // Spacing is 119 gaps for 120 samples, so a full buffer spans exactly the width; if
-            // MaxSamples changes, this divisor must become MaxSamples - 1.
-            double step = w / 119.0;                                 // slots for a full buffer, so old samples slide off the left edge
+            // Spacing is MaxSamples - 1 gaps for MaxSamples samples (119 for 120), so a full
+            // buffer spans exactly the width.
+            double step = w / (MaxSamples - 1);                      // slots for a full buffer, so old samples slide off the left edge
             double top = 16, bottom = h - 2;                           // headroom above the tallest sample for the peak label
             // The newest sample sits at the right edge and older ones step leftward; a sample's
             // height is its share of the peak, so the peak reaches y = 16.
