@@ -5,7 +5,7 @@ using IxdeTro.Core.Util;
 namespace IxdeTro.Core.Video;
 
 /// <summary>
-/// Video extraction and download via the bundled yt-dlp (ADR-0010).
+/// Video extraction and download via the bundled yt-dlp.
 /// Probe and download invocations use -- separator, --ignore-config, --no-playlist.
 /// </summary>
 public static class YtDlp
@@ -195,7 +195,7 @@ public static class YtDlp
             {
                 paired = m4aAudio ?? bestAudio;
                 // without separate audio, skip video-only picks when streams with audio exist
-                if (paired is null && audio.Count == 0 && video.Any(a => a.ACodec != "none")) continue;
+                if (paired is null && audio.Count == 0 && video.Any(v => v.ACodec != "none")) continue;
             }
             var opt = new VideoQualityOption
             {
@@ -244,7 +244,7 @@ public static class YtDlp
             ao.Containers.Add(IsAac(bestA.ACodec) ? "mp3" : "m4a");
             probe.Options.Add(ao);
         }
-        else if (video.FirstOrDefault(f => f.ACodec != "none") is { } who && probe.Options.Count > 0)
+        else if (video.FirstOrDefault(f => f.ACodec != "none") is { } withAudio && probe.Options.Count > 0)
         {
             // audio-only extraction from a combined stream
             var muxed = video.Where(f => f.ACodec != "none").OrderBy(f => f.Tbr ?? double.MaxValue).First();
@@ -388,7 +388,7 @@ public static class YtDlp
         catch { return null; }
     }
 
-    /// <summary>ADR-0009: user-initiated self-update of the yt-dlp binary only.</summary>
+    /// <summary>User-initiated self-update of the yt-dlp binary only.</summary>
     public static async Task<string> UpdateAsync(CancellationToken ct = default)
     {
         var r = await ProcessRunner.RunAsync(AppPaths.YtDlpPath, new[] { "--ignore-config", "-U" }, timeout: TimeSpan.FromMinutes(5), ct: ct).ConfigureAwait(false);
